@@ -1,0 +1,1 @@
+CREATE TABLE [dbo].[webAPI] ([Id] int NOT NULL);
