@@ -17,37 +17,32 @@ public sealed record ResultSet(string[] Names, SqlDataTypeOption[] Types, List<o
 internal sealed record Column(string Name, SqlDataTypeOption Type, bool Nullable, bool Identity, ScalarExpression? Default);
 
 /// <summary>A table (type U) or a view (type V) of one database.</summary>
-internal sealed class SqlObject(int id, string schema, string name, string type)
+internal sealed record SqlObject(int Id, string Schema, string Name, string Type)
 {
-    public int Id { get; } = id;
-    public string Schema { get; } = schema;
-    public string Name { get; } = name;
-    public string Type { get; } = type;
-    public List<Column> Columns { get; } = [];
-    public List<object?[]> Rows { get; } = [];
-    public int? Key { get; set; }
-    public string? KeyName { get; set; }
-    public int NextIdentity { get; set; } = 1;
+    public readonly List<Column> Columns = [];
+    public readonly List<object?[]> Rows = [];
+    public int? Key;
+    public string? KeyName;
+    public int NextIdentity = 1;
 }
 
-internal sealed class Database(string name)
+internal sealed record Database(string Name)
 {
-    public string Name { get; } = name;
-    public Dictionary<string, int> Schemas { get; } = new(StringComparer.OrdinalIgnoreCase) { ["dbo"] = 1 };
-    public Dictionary<string, SqlObject> Objects { get; } = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Application locks by resource: the owning session and how often it took the lock.</summary>
-    public Dictionary<string, (Session Owner, int Count)> Locks { get; } = new(StringComparer.Ordinal);
-    public int NextId { get; set; } = 100;
+    public readonly Dictionary<string, int> Schemas = new(StringComparer.OrdinalIgnoreCase) { ["dbo"] = 1 };
+    public readonly Dictionary<string, SqlObject> Objects = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Application locks by resource, with the session that owns each.</summary>
+    public readonly Dictionary<string, Session> Locks = new(StringComparer.Ordinal);
+    public int NextId = 100;
 }
 
 /// <summary>One connection's state: its database, @@ROWCOUNT and the undo log of its open transaction.</summary>
 public sealed class Session
 {
     internal Session(Database db) => Db = db;
-    internal Database Db { get; }
-    internal int RowCount { get; set; }
-    internal List<Action>? Undo { get; set; }
-    internal long Transaction { get; set; }
+    internal readonly Database Db;
+    internal int RowCount;
+    internal List<Action>? Undo;
+    internal long Transaction;
 }
 
 /// <summary>
@@ -57,8 +52,10 @@ public sealed class Session
 public sealed class SqlEngine
 {
     private sealed record Context(Session Session, Dictionary<string, object?> Vars, List<object> Output);
+    private static readonly StringComparer NoCase = StringComparer.OrdinalIgnoreCase;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    private readonly Dictionary<string, Database> _databases = new(StringComparer.OrdinalIgnoreCase) { ["master"] = new("master") };
+    private readonly Dictionary<string, Database> _databases = new(NoCase) { ["master"] = new("master") };
     private long _nextTransaction;
 
     /// <summary>Opens the named database, creating it empty when there is none of that name.</summary>
@@ -77,7 +74,7 @@ public sealed class SqlEngine
         lock (_databases)
         {
             End(session, commit: false);
-            foreach (var key in session.Db.Locks.Where(l => l.Value.Owner == session).Select(l => l.Key).ToList())
+            foreach (var key in session.Db.Locks.Where(l => l.Value == session).Select(l => l.Key).ToList())
                 session.Db.Locks.Remove(key);
             Monitor.PulseAll(_databases);
         }
@@ -115,7 +112,7 @@ public sealed class SqlEngine
         {
             try
             {
-                Run(sql, new Context(session, new Dictionary<string, object?>(parameters, StringComparer.OrdinalIgnoreCase), output));
+                Run(sql, new Context(session, new Dictionary<string, object?>(parameters, NoCase), output));
             }
             catch (Exception ex) when (ex is not SqlError)
             {
@@ -141,11 +138,10 @@ public sealed class SqlEngine
             case PredicateSetStatement or SetCommandStatement:
                 return;
             case DeclareVariableStatement d:
-                foreach (var v in d.Declarations) c.Vars[v.VariableName.Value] = v.Value is null ? null : Eval(v.Value, c);
+                foreach (var v in d.Declarations) c.Vars[v.VariableName.Value] = null;
                 return;
             case IfStatement i:
                 if (Test(i.Predicate, c)) Exec(i.ThenStatement, c);
-                else if (i.ElseStatement is not null) Exec(i.ElseStatement, c);
                 return;
             case ExecuteStatement e:
                 Execute(e.ExecuteSpecification, c);
@@ -184,12 +180,12 @@ public sealed class SqlEngine
         if (e.ExecutableEntity is ExecutableStringList list)
         {
             // EXEC(N'...') runs its text as a batch of its own, with no variables of the caller.
-            Run(string.Concat(list.Strings.Select(s => Eval(s, c))), c with { Vars = new(StringComparer.OrdinalIgnoreCase) });
+            Run(string.Concat(list.Strings.Select(s => Eval(s, c))), c with { Vars = new(NoCase) });
             return;
         }
 
         var p = (ExecutableProcedureReference)e.ExecutableEntity;
-        var args = p.Parameters.ToDictionary(a => a.Variable?.Name ?? "", a => Eval(a.ParameterValue, c), StringComparer.OrdinalIgnoreCase);
+        var args = p.Parameters.ToDictionary(a => a.Variable?.Name ?? "", a => Eval(a.ParameterValue, c), NoCase);
         var name = p.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
         var result = name.ToLowerInvariant() switch
         {
@@ -200,7 +196,7 @@ public sealed class SqlEngine
         if (e.Variable is not null) c.Vars[e.Variable.Name] = result;
     }
 
-    /// <summary>Exclusive, session-owned: 0 when granted at once, 1 after a wait, -1 when the wait ran out.</summary>
+    /// <summary>Exclusive and session-owned: 0 when granted at once, 1 after a wait, -1 when the wait ran out.</summary>
     private int GetAppLock(Session s, Dictionary<string, object?> args)
     {
         if (!"Exclusive".Equals(args.GetValueOrDefault("@LockMode") as string, StringComparison.OrdinalIgnoreCase)
@@ -210,7 +206,7 @@ public sealed class SqlEngine
         var wait = Convert.ToInt32(args.GetValueOrDefault("@LockTimeout") ?? -1);
         var until = DateTime.UtcNow.AddMilliseconds(wait);
         var waited = false;
-        while (s.Db.Locks.TryGetValue(resource, out var held) && held.Owner != s)
+        while (s.Db.Locks.TryGetValue(resource, out var owner) && owner != s)
         {
             var left = until - DateTime.UtcNow;
             if (wait >= 0 && left <= TimeSpan.Zero) return -1;
@@ -218,17 +214,16 @@ public sealed class SqlEngine
             Monitor.Wait(_databases, wait < 0 ? Timeout.InfiniteTimeSpan : left);
             waited = true;
         }
-        s.Db.Locks[resource] = (s, s.Db.Locks.TryGetValue(resource, out var mine) ? mine.Count + 1 : 1);
+        s.Db.Locks[resource] = s;
         return waited ? 1 : 0;
     }
 
     private int ReleaseAppLock(Session s, Dictionary<string, object?> args)
     {
         var resource = (string)args["@Resource"]!;
-        if (!s.Db.Locks.TryGetValue(resource, out var held) || held.Owner != s)
+        if (s.Db.Locks.GetValueOrDefault(resource) != s)
             throw new SqlError(1223, $"Cannot release the application lock (Database Principal: 'public', Resource: '{resource}') because it is not currently held.");
-        if (held.Count > 1) s.Db.Locks[resource] = (s, held.Count - 1);
-        else s.Db.Locks.Remove(resource);
+        s.Db.Locks.Remove(resource);
         Monitor.PulseAll(_databases);
         return 0;
     }
@@ -266,8 +261,6 @@ public sealed class SqlEngine
         var targets = named.Count == 0
             ? t.Columns.Where(col => !col.Identity).Select(col => t.Columns.IndexOf(col)).ToList()
             : named.Select(col => ColumnIndex(t, col)).ToList();
-        if (targets.Any(k => t.Columns[k].Identity))
-            throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{t.Name}' when IDENTITY_INSERT is set to OFF.");
         foreach (var rowValue in values.RowValues)
         {
             var row = new object?[t.Columns.Count];
@@ -321,10 +314,10 @@ public sealed class SqlEngine
     /// <summary>Converts a value to what a column of the given type holds: int, byte or string.</summary>
     private static object? Store(Column col, object? value) => value is null ? null : col.Type switch
     {
-        SqlDataTypeOption.Int => Convert.ToInt32(value, CultureInfo.InvariantCulture),
-        SqlDataTypeOption.TinyInt => Convert.ToInt64(value, CultureInfo.InvariantCulture) is >= 0 and <= 255 and var b
+        SqlDataTypeOption.Int => Convert.ToInt32(value, Inv),
+        SqlDataTypeOption.TinyInt => Convert.ToInt64(value, Inv) is >= 0 and <= 255 and var b
             ? (byte)b : throw new SqlError(220, $"Arithmetic overflow error for data type tinyint, value = {value}."),
-        _ => Convert.ToString(value, CultureInfo.InvariantCulture),
+        _ => Convert.ToString(value, Inv),
     };
 
     private static SqlObject CreateTable(Database db, CreateTableStatement statement)
@@ -363,8 +356,10 @@ public sealed class SqlEngine
     private static SqlError Exists(string name) => new(2714, $"There is already an object named '{name}' in the database.");
 
     private static SqlObject Table(Database db, SchemaObjectName name) =>
-        db.Objects.GetValueOrDefault($"{name.SchemaIdentifier?.Value ?? "dbo"}.{name.BaseIdentifier.Value}") is { Type: "U" } t ? t
+        db.Objects.GetValueOrDefault(Key(name)) is { Type: "U" } t ? t
             : throw new SqlError(208, $"Invalid object name '{string.Join('.', name.Identifiers.Select(i => i.Value))}'.");
+
+    private static string Key(SchemaObjectName name) => $"{name.SchemaIdentifier?.Value ?? "dbo"}.{name.BaseIdentifier.Value}";
 
     private static int ColumnIndex(SqlObject t, ColumnReferenceExpression column)
     {
@@ -375,11 +370,10 @@ public sealed class SqlEngine
 
     private object? Eval(ScalarExpression e, Context c, SqlObject? t = null, object?[]? row = null) => e switch
     {
-        IntegerLiteral i => int.Parse(i.Value, CultureInfo.InvariantCulture),
+        IntegerLiteral i => int.Parse(i.Value, Inv),
         StringLiteral s => s.Value,
         NullLiteral => null,
         ParenthesisExpression p => Eval(p.Expression, c, t, row),
-        UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative } u => -Convert.ToInt32(Eval(u.Expression, c, t, row)),
         VariableReference v => c.Vars.TryGetValue(v.Name, out var value) ? value
             : throw new SqlError(137, $"Must declare the scalar variable \"{v.Name}\"."),
         GlobalVariableExpression { Name: var name } when name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) => c.Session.RowCount,
@@ -405,10 +399,10 @@ public sealed class SqlEngine
                 IList<ParseError> errors = [];
                 var name = args[0] is string text ? new TSql160Parser(true).ParseSchemaObjectName(new StringReader(text), out errors) : null;
                 return name is not null && errors.Count == 0
-                    && db.Objects.GetValueOrDefault($"{name.SchemaIdentifier?.Value ?? "dbo"}.{name.BaseIdentifier.Value}") is { } o
+                    && db.Objects.GetValueOrDefault(Key(name)) is { } o
                     && (args.Length < 2 || o.Type.Equals(args[1] as string, StringComparison.OrdinalIgnoreCase)) ? o.Id : null;
             case "SYSUTCDATETIME":
-                return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+                return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff", Inv);
             default:
                 throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.");
         }
@@ -419,13 +413,12 @@ public sealed class SqlEngine
         BooleanIsNullExpression n => Eval(n.Expression, c, t, row) is null != n.IsNot,
         BooleanComparisonExpression { ComparisonType: BooleanComparisonType.Equals } q =>
             Same(Eval(q.FirstExpression, c, t, row), Eval(q.SecondExpression, c, t, row)),
-        BooleanParenthesisExpression p => Test(p.Expression, c, t, row),
         _ => throw new SqlError(50000, $"Stand-in: {b.GetType().Name} is not supported."),
     };
 
     /// <summary>SQL equality: NULL equals nothing; text compares without case, as under a CI collation.</summary>
     private static bool Same(object? a, object? b) =>
         a is not null && b is not null && (a is string || b is string
-            ? string.Equals(Convert.ToString(a, CultureInfo.InvariantCulture), Convert.ToString(b, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            : Convert.ToInt64(a, CultureInfo.InvariantCulture) == Convert.ToInt64(b, CultureInfo.InvariantCulture));
+            ? string.Equals(Convert.ToString(a, Inv), Convert.ToString(b, Inv), StringComparison.OrdinalIgnoreCase)
+            : Convert.ToInt64(a, Inv) == Convert.ToInt64(b, Inv));
 }

@@ -70,23 +70,21 @@ public sealed class StandInServer : IAsyncDisposable
                         w.Write((byte[])[0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 0, 0]);
                         break;
                     case 0x10: // LOGIN7
-                        var database = Text(body, BitConverter.ToUInt16(body, 68), BitConverter.ToUInt16(body, 70));
-                        session = _engine.Open(database.Length == 0 ? "master" : database);
-                        var requested = BitConverter.ToInt32(body, 8);
-                        EnvChange(w, 1, b => { BVarChar(b, database.Length == 0 ? "master" : database); BVarChar(b, "master"); });
+                        var database = Text(body, BitConverter.ToUInt16(body, 68), BitConverter.ToUInt16(body, 70)) is { Length: > 0 } named ? named : "master";
+                        session = _engine.Open(database);
+                        packetSize = BitConverter.ToInt32(body, 8);
+                        EnvChange(w, 1, b => { BVarChar(b, database); BVarChar(b, "master"); });
                         EnvChange(w, 7, b => { b.Write((byte)5); b.Write(Collation); b.Write((byte)0); });
                         Token(w, 0xAD, b =>
                         {
                             b.Write((byte)1);
-                            b.Write((byte[])[0x74, 0, 0, 4]);
+                            b.Write((byte[])[0x74, 0, 0, 4]); // TDS 7.4
                             BVarChar(b, "SQL Server stand-in");
                             b.Write((byte[])[16, 0, 0, 0]);
                         });
-                        EnvChange(w, 4, b => { BVarChar(b, requested.ToString()); BVarChar(b, packetSize.ToString()); });
+                        EnvChange(w, 4, b => { BVarChar(b, packetSize.ToString()); BVarChar(b, "4096"); });
                         WriteDone(w, Done, 0, 0);
-                        await SendAsync(stream, buffer.ToArray(), packetSize);
-                        packetSize = requested;
-                        continue;
+                        break;
                     case 0x01: // SQL batch
                         var headers = BitConverter.ToInt32(body, 0);
                         Execute(w, session!, Text(body, headers, (body.Length - headers) / 2), [], rpc: false);
@@ -96,9 +94,6 @@ public sealed class StandInServer : IAsyncDisposable
                         break;
                     case 0x0E: // transaction manager request
                         Transaction(w, session!, body);
-                        break;
-                    case 0x06: // attention: the request already ran to its end
-                        WriteDone(w, Done, 0x20, 0);
                         break;
                     default:
                         throw new IOException($"TDS packet type {type} is not supported.");
@@ -116,17 +111,9 @@ public sealed class StandInServer : IAsyncDisposable
     private void Rpc(BinaryWriter w, Session session, byte[] body)
     {
         var pos = BitConverter.ToInt32(body, 0);
-        var nameLength = BitConverter.ToUInt16(body, pos);
-        pos += 2;
-        var procedure = nameLength == 0xFFFF ? BitConverter.ToUInt16(body, pos) == 10 ? "sp_executesql" : "" : Text(body, pos, nameLength);
-        pos += nameLength == 0xFFFF ? 2 : nameLength * 2;
-        pos += 2; // option flags
-        if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-        {
-            WriteError(w, new SqlError(2812, $"Could not find stored procedure '{procedure}'."));
-            WriteDone(w, DoneProc, 0x02, 0);
-            return;
-        }
+        // The client calls sp_executesql by its number, 10.
+        if (BitConverter.ToUInt32(body, pos) != 0x000AFFFF) throw new IOException("Only RPC calls of sp_executesql are supported.");
+        pos += 6; // procedure number, option flags
 
         var values = new List<(string Name, object? Value)>();
         while (pos < body.Length)
@@ -159,23 +146,12 @@ public sealed class StandInServer : IAsyncDisposable
                 };
                 pos += length;
                 return number;
-            case 0xE7: // NVARCHAR, with PLP chunks for nvarchar(max)
-                var max = BitConverter.ToUInt16(body, pos);
-                pos += 2 + Collation.Length;
-                if (max != 0xFFFF)
-                {
-                    var size = BitConverter.ToUInt16(body, pos);
-                    pos += 2;
-                    if (size == 0xFFFF) return null;
-                    pos += size;
-                    return Text(body, pos - size, size / 2);
-                }
-                if (BitConverter.ToUInt64(body, pos) == ulong.MaxValue) { pos += 8; return null; }
-                var text = new StringBuilder();
-                for (pos += 8; BitConverter.ToUInt32(body, pos) is var chunk and > 0; pos += 4 + (int)chunk)
-                    text.Append(Text(body, pos + 4, (int)chunk / 2));
-                pos += 4;
-                return text.ToString();
+            case 0xE7 when BitConverter.ToUInt16(body, pos) != 0xFFFF: // NVARCHAR up to 4000 characters
+                var size = BitConverter.ToUInt16(body, pos + 2 + Collation.Length);
+                pos += 4 + Collation.Length;
+                if (size == 0xFFFF) return null;
+                pos += size;
+                return Text(body, pos - size, size / 2);
             default:
                 throw new IOException($"TDS parameter type 0x{type:X2} is not supported.");
         }
