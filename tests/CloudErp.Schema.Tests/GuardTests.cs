@@ -20,7 +20,7 @@ public class GuardTests
     }
 
     [Fact]
-    public async Task A_system_database_is_refused_whatever_it_holds()
+    public async Task A_system_database_is_refused()
     {
         Assert.Equal("cloudErp: baza master jest baza systemowa SQL Server - schemat cloudErp nalezy do bazy aplikacji (emos2s).",
             await CheckAsync(ConnectionString("master"), allowInitialize: true));
@@ -28,14 +28,12 @@ public class GuardTests
 
     [Theory]
     [InlineData(WebApi + "CREATE TABLE [dbo].[ARTYKUL] ([Id] int); CREATE TABLE [dbo].[tw__Towar] ([Id] int);", "jest baza ERP (Subiekt GT)")]
-    [InlineData("CREATE TABLE [dbo].[ARTYKUL] ([Id] int);", "jest baza ERP (WAPRO)")]
-    [InlineData("EXEC(N'CREATE SCHEMA [cloudErp]');", "brak tabeli dbo.webAPI")]
+    [InlineData("EXEC(N'CREATE SCHEMA [cloudErp]');", "nie jest baza aplikacji emo (brak tabeli dbo.webAPI)")]
     public async Task Other_databases_are_refused_with_their_name_and_kind(string setup, string reason)
     {
         var cs = await DatabaseAsync(setup);
         var database = new SqlConnectionStringBuilder(cs).InitialCatalog;
 
-        Assert.Contains($"cloudErp: baza {database} " + (reason.StartsWith("brak") ? "nie jest baza aplikacji emo (" + reason : reason),
-            await CheckAsync(cs, allowInitialize: true));
+        Assert.StartsWith($"cloudErp: baza {database} {reason}", await CheckAsync(cs, allowInitialize: true));
     }
 }

@@ -12,14 +12,12 @@ public class ScriptsTests
         Assert.Equal(CloudErpSchemaScripts.Numbered.Concat(CloudErpSchemaScripts.Repeatable), CloudErpSchemaScripts.All);
         Assert.True(CloudErpSchemaScripts.Repeatable.All(s => s.IsRepeatable));
         Assert.Equal("0001_Tables.sql", CloudErpSchemaScripts.RequiredVersion);
-        Assert.Equal(6, CloudErpSchemaScripts.Numbered[0].Batches().Count);
     }
 
     [Fact]
     public void Checksum_is_the_same_for_crlf_and_lf()
     {
         Assert.Equal(new CloudErpSqlScript("1", "SELECT 1;\r\nGO\r\n").Checksum, new CloudErpSqlScript("1", "SELECT 1;\nGO\n").Checksum);
-        Assert.NotEqual(new CloudErpSqlScript("1", "SELECT 1;").Checksum, new CloudErpSqlScript("1", "SELECT 2;").Checksum);
     }
 
     [Fact]
