@@ -238,23 +238,20 @@ public sealed class SqlEngine
         };
         var columns = q.SelectElements.Select(e => e as SelectScalarExpression
             ?? throw new SqlError(50000, $"Stand-in: {e.GetType().Name} is not supported.")).ToList();
-        // The column types of a table come from its definition, so an empty result still has them.
-        var types = columns.Select(e => e.Expression is ColumnReferenceExpression r && table is not null
-            ? table.Columns[ColumnIndex(table, r)].Type : (SqlDataTypeOption?)null).ToArray();
         var source = table is null ? [[]] : table.Rows.Where(r => q.WhereClause is null || Test(q.WhereClause.SearchCondition, c, table, r));
         var rows = source.Select(r => columns.Select(e => Eval(e.Expression, c, table, r)).ToArray()).ToList();
         var names = columns.Select(e => e.ColumnName?.Value
             ?? (e.Expression as ColumnReferenceExpression)?.MultiPartIdentifier.Identifiers[^1].Value ?? "").ToArray();
         c.Session.RowCount = rows.Count;
-        c.Output.Add(new ResultSet(names, types.Select((t, i) => t ?? TypeOf(rows.FirstOrDefault()?[i])).ToArray(), rows));
+        // A column's type follows its value in the first row: int, byte (tinyint) or string (nvarchar).
+        var types = names.Select((_, i) => rows.FirstOrDefault()?[i] switch
+        {
+            byte => SqlDataTypeOption.TinyInt,
+            string => SqlDataTypeOption.NVarChar,
+            _ => SqlDataTypeOption.Int,
+        }).ToArray();
+        c.Output.Add(new ResultSet(names, types, rows));
     }
-
-    private static SqlDataTypeOption TypeOf(object? value) => value switch
-    {
-        byte => SqlDataTypeOption.TinyInt,
-        string => SqlDataTypeOption.NVarChar,
-        _ => SqlDataTypeOption.Int,
-    };
 
     private void Insert(SqlObject t, IList<ColumnReferenceExpression> named, ValuesInsertSource values, Context c)
     {
@@ -345,8 +342,6 @@ public sealed class SqlEngine
     private static void Add(SqlObject o, Context c, bool replaceView = false)
     {
         var db = c.Session.Db;
-        if (!db.Schemas.ContainsKey(o.Schema))
-            throw new SqlError(2760, $"The specified schema name \"{o.Schema}\" either does not exist or you do not have permission to use it.");
         var key = $"{o.Schema}.{o.Name}";
         if (db.Objects.TryGetValue(key, out var old) && !(replaceView && old.Type == "V")) throw Exists(o.Name);
         db.Objects[key] = o;
