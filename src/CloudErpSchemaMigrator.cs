@@ -120,10 +120,10 @@ public static class CloudErpSchemaMigrator
 
         await using var connection = new SqlConnection(connectionString);
         await connection.OpenAsync(ct);
-        var missing = await CloudErpAppDatabaseGuard.CheckAsync(connection, allowInitialize, ct);
-        if (missing is not null)
+        var refusal = await CloudErpAppDatabaseGuard.CheckAsync(connection, allowInitialize, ct);
+        if (refusal is not null)
         {
-            throw new CloudErpTargetDatabaseException(missing);
+            throw new CloudErpTargetDatabaseException(refusal);
         }
 
         int code;
