@@ -30,7 +30,7 @@ try
     }
     return 0;
 }
-catch (Exception ex) when (ex is CloudErpTargetDatabaseException or TimeoutException or InvalidOperationException or SqlException)
+catch (Exception ex) when (ex is TimeoutException or InvalidOperationException or SqlException)
 {
     Console.Error.WriteLine(ex.Message);
     return 1;

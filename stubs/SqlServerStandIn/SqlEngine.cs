@@ -165,9 +165,6 @@ public sealed class SqlEngine
                 Add(CreateTable(db, t), c);
                 return;
             case CreateOrAlterViewStatement v:
-                Add(NewObject(db, v.SchemaObjectName, "V"), c, replaceView: true);
-                return;
-            case CreateViewStatement v:
                 Add(NewObject(db, v.SchemaObjectName, "V"), c);
                 return;
             default:
@@ -339,11 +336,11 @@ public sealed class SqlEngine
         new(db.NextId++, name.SchemaIdentifier?.Value ?? "dbo", name.BaseIdentifier.Value, type);
 
     /// <summary>Registers a new object; a taken name is error 2714, except a view that CREATE OR ALTER replaces.</summary>
-    private static void Add(SqlObject o, Context c, bool replaceView = false)
+    private static void Add(SqlObject o, Context c)
     {
         var db = c.Session.Db;
         var key = $"{o.Schema}.{o.Name}";
-        if (db.Objects.TryGetValue(key, out var old) && !(replaceView && old.Type == "V")) throw Exists(o.Name);
+        if (db.Objects.TryGetValue(key, out var old) && !(o.Type == "V" && old.Type == "V")) throw Exists(o.Name);
         db.Objects[key] = o;
         c.Session.Undo?.Add(() => { if (old is null) db.Objects.Remove(key); else db.Objects[key] = old; });
     }
